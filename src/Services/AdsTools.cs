@@ -86,7 +86,7 @@ public static class AdsTools
             "Re-fetch campaigns and insights from Meta into Dorravel. Changes nothing in Meta.",
             Action("SYNC_NOW"),
             McpSchema.Object(new { project_id = Project(), days = McpSchema.Integer("Days back to re-fetch (default 3).", 1, 30) }, ["project_id"]),
-            call => runner.Run(call.Context, Action("SYNC_NOW"), McpArgs.Data(call.Arguments), "Ads"), idempotent: true));
+            call => runner.Run(call.Context, Action("SYNC_NOW"), McpArgs.Data(call.Arguments), "Ads")));
 
         // ===== Reports. Sending e-mail is off by default. =========================
 
@@ -106,7 +106,7 @@ public static class AdsTools
                 }
                 // send_email reaches the action as Email. confirm_send is dropped, because it only
                 // gates this call.
-                var data = McpArgs.Data(call.Arguments, renames: new Dictionary<string, string> { ["send_email"] = "Email" }, exclude: ["confirm_send"]);
+                var data = McpArgs.Data(call.Arguments, names: new Dictionary<string, string> { ["send_email"] = "Email" }, exclude: ["confirm_send"]);
                 // Presence is checked, not value, so Email is always sent and is false unless the
                 // caller set it.
                 if (!call.Arguments.TryGetProperty("send_email", out _))
@@ -114,7 +114,7 @@ public static class AdsTools
                     data["Email"] = false;
                 }
                 return await runner.Run(call.Context, Action("SEND_DAILY_REPORT"), data, "Ads");
-            }, destructive: false, idempotent: true));
+            }, destructive: false));
 
         // ===== Posting: everything stops at a draft until an approver approves. ===
 
@@ -244,7 +244,7 @@ public static class AdsTools
                     data["PostType"] = "FEED";
                 }
                 return await runner.Run(call.Context, Action(action), data, "Ads");
-            }, destructive: destructive, bucket: Bucket, weight: 30);
+            }, destructive: destructive, bucket: Bucket, writeLimit: 30);
     }
 
     private static System.Text.Json.JsonElement PostSchema() => McpSchema.Object(new { project_id = Project(), post_id = Id() }, ["project_id", "post_id"]);

@@ -4,7 +4,7 @@ namespace Dorravel.Workspace.App.Mcp.Services;
 
 public static class McpArgs
 {
-    public static string String(JsonElement args, string name, bool required = true, int maxLength = 128)
+    public static string String(JsonElement args, string name, bool required = false, int maxLength = 128)
     {
         if (!args.TryGetProperty(name, out var element) || element.ValueKind == JsonValueKind.Null)
         {

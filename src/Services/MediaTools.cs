@@ -31,15 +31,15 @@ public static class MediaTools
             McpSchema.Object(new
             {
                 media_type = McpSchema.String("Media type id, from media_get_types."),
-                filter_text = McpSchema.String("Matches file name, title and description.", maximumLength: 200),
+                filter_text = McpSchema.String("Matches file name, title and description.", maxLength: 200),
                 page = McpSchema.Integer("Page, from 1.", minimum: 1),
                 page_size = McpSchema.Integer("Items per page, maximum 100 (default 25).", minimum: 1, maximum: 100),
             }),
             call =>
             {
                 var arguments = call.Arguments;
-                var mediaType = McpArgs.String(arguments, "media_type", maximumLength: 128);
-                var filterText = McpArgs.String(arguments, "filter_text", maximumLength: 200);
+                var mediaType = McpArgs.String(arguments, "media_type", maxLength: 128);
+                var filterText = McpArgs.String(arguments, "filter_text", maxLength: 200);
                 var value = new Dictionary<string, object?>
                 {
                     ["SelectSettings"] = new Dictionary<string, object?>
@@ -73,7 +73,7 @@ public static class MediaTools
             "Files of one media type, by name such as Image, Video, Audio or Document.",
             "GET_MEDIA_BY_TYPE",
             McpSchema.Object(
-                new { media_type_name = McpSchema.String("Media type name.", minimumLength: 1, maximumLength: 100) },
+                new { media_type_name = McpSchema.String("Media type name.", minLength: 1, maxLength: 100) },
                 required: "media_type_name"),
             call => McpArgs.Data(call.Arguments));
 
@@ -97,7 +97,7 @@ public static class MediaTools
             McpSchema.Object(
                 new { media_id = McpSchema.String("Media id, from media_list.", pattern: "^[0-9A-Fa-f-]{36}$") },
                 required: "media_id"),
-            call => new Dictionary<string, object?> { ["Id"] = McpArgs.String(call.Arguments, "media_id", required: true, maximumLength: 128) });
+            call => new Dictionary<string, object?> { ["Id"] = McpArgs.String(call.Arguments, "media_id", required: true, maxLength: 128) });
 
         AddRead(
             registry,
@@ -109,7 +109,7 @@ public static class MediaTools
             McpSchema.Object(
                 new { media_id = McpSchema.String("Media id, from media_list.", pattern: "^[0-9A-Fa-f-]{36}$") },
                 required: "media_id"),
-            call => new Dictionary<string, object?> { ["Media"] = McpArgs.String(call.Arguments, "media_id", required: true, maximumLength: 128) });
+            call => new Dictionary<string, object?> { ["Media"] = McpArgs.String(call.Arguments, "media_id", required: true, maxLength: 128) });
 
         AddRead(
             registry,
@@ -126,17 +126,17 @@ public static class MediaTools
             {
                 url = McpSchema.String(
                     "Public https URL; give exactly one of url or content_base64.",
-                    maximumLength: 2000,
+                    maxLength: 2000,
                     pattern: "^https://"),
                 content_base64 = McpSchema.String(
                     "File bytes as base64, without a data: prefix.",
-                    maximumLength: 35_000_000),
-                file_name = McpSchema.String("File name including extension, e.g. logo.png.", minimumLength: 1, maximumLength: 200),
-                content_type = McpSchema.String("MIME type, e.g. image/png.", maximumLength: 100),
+                    maxLength: 35_000_000),
+                file_name = McpSchema.String("File name including extension, e.g. logo.png.", minLength: 1, maxLength: 200),
+                content_type = McpSchema.String("MIME type, e.g. image/png.", maxLength: 100),
                 media_type = McpSchema.String("Media type id, from media_get_types."),
-                title = McpSchema.String("Title; defaults to file_name.", maximumLength: 200),
-                description = McpSchema.String("Description.", maximumLength: 2000),
-                caption = McpSchema.String("Caption.", maximumLength: 2000),
+                title = McpSchema.String("Title; defaults to file_name.", maxLength: 200),
+                description = McpSchema.String("Description.", maxLength: 2000),
+                caption = McpSchema.String("Caption.", maxLength: 2000),
                 folder_id = McpSchema.String("Media library folder id; defaults to root."),
                 @private = McpSchema.Boolean("Only you can see it (default true)."),
                 media_id = McpSchema.String("Replace this existing media id."),
@@ -172,7 +172,7 @@ public static class MediaTools
                 ? await runner.Run(
                     call.Context,
                     Action("DELETE_MEDIA"),
-                    new { Id = McpArgs.String(call.Arguments, "media_id", required: true, maximumLength: 128) },
+                    new { Id = McpArgs.String(call.Arguments, "media_id", required: true, maxLength: 128) },
                     "Media")
                 : McpResults.Text(
                     "Not deleted. Name the file to the user, and call again with confirm=true once they agree.",
@@ -188,18 +188,18 @@ public static class MediaTools
     public static async Task<(UploadFile? File, CallToolResult? Error)> LoadFile(McpToolCall call)
     {
         var arguments = call.Arguments;
-        var url = McpArgs.String(arguments, "url", maximumLength: 2000);
+        var url = McpArgs.String(arguments, "url", maxLength: 2000);
         // 35,000,000 base64 characters can decode to 26,250,000 bytes, just over MaxUploadBytes
         // (26,214,400), so the decoded size is checked again below.
-        var encoded = McpArgs.String(arguments, "content_base64", maximumLength: 35_000_000);
-        var fileName = McpArgs.String(arguments, "file_name", required: true, maximumLength: 200);
+        var encoded = McpArgs.String(arguments, "content_base64", maxLength: 35_000_000);
+        var fileName = McpArgs.String(arguments, "file_name", required: true, maxLength: 200);
         // True when both are empty or both are given; either way the call is rejected.
         if (string.IsNullOrEmpty(url) == string.IsNullOrEmpty(encoded))
         {
             return (null, McpResults.Text("Give exactly one of url or content_base64.", isError: true));
         }
 
-        var contentType = McpArgs.String(arguments, "content_type", maximumLength: 100);
+        var contentType = McpArgs.String(arguments, "content_type", maxLength: 100);
         byte[] bytes;
         if (encoded.Length > 0)
         {
@@ -284,12 +284,12 @@ public static class MediaTools
         // When a caller passes extra, that same dictionary is filled in and sent.
         var parameters = extra ?? new();
         parameters["FileName"] = file.Name;
-        var title = McpArgs.String(call.Arguments, "title", maximumLength: 200);
+        var title = McpArgs.String(call.Arguments, "title", maxLength: 200);
         parameters["Title"] = !string.IsNullOrEmpty(title) ? title : file.Name;
         // The private argument defaults to true, so a file is public only when publicFile is set
         // or private=false is passed.
         parameters["Visibility"] = publicFile || !McpArgs.Bool(call.Arguments, "private", true) ? "Public" : "Private";
-        var folder = McpArgs.String(call.Arguments, "folder_id", maximumLength: 128);
+        var folder = McpArgs.String(call.Arguments, "folder_id", maxLength: 128);
         if (folder.Length > 0)
         {
             parameters["FolderId"] = folder;

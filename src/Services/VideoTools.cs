@@ -94,7 +94,7 @@ public static class VideoTools
             McpSchema.Empty(), _ => new object());
         registry.Add(McpToolRegistry.Tool("video_list_voices", "List voices",
             "Voices for voice-over, with language, gender and preview link. language filters to matching voices only.", Action("LIST_VOICES"),
-            McpSchema.Object(new { language = McpSchema.String("Language prefix, e.g. en.", maximum: 10) }),
+            McpSchema.Object(new { language = McpSchema.String("Language prefix, e.g. en.", maxLength: 10) }),
             async call =>
             {
                 // All arguments, including language, go to LIST_VOICES. The language filter is
@@ -138,7 +138,7 @@ public static class VideoTools
                 brand_kit_id = Ref("From video_list_brand_kits."),
                 format = McpSchema.Enum("9x16 portrait (default), 16x9 landscape, or 1x1 square.", "9x16", "16x9", "1x1"),
                 template_id = Ref("From video_list_templates."),
-                description = McpSchema.String("Description.", maximum: 2000),
+                description = McpSchema.String("Description.", maxLength: 2000),
             }, ["name"]),
             async call =>
             {
@@ -252,7 +252,7 @@ public static class VideoTools
                 version = Version(),
                 background,
                 music,
-                voice = McpSchema.String("Default voice Id from video_list_voices.", maximum: 100),
+                voice = McpSchema.String("Default voice Id from video_list_voices.", maxLength: 100),
             }, ["project_id", "version"]),
             async call =>
             {
@@ -340,7 +340,7 @@ public static class VideoTools
                     data["At"] = call.Arguments.GetProperty("at").Clone();
                 }
                 return await runner.Run(call.Context, Action("REQUEST_RENDER"), data, "Video Studio");
-            }, destructive: false, bucket: RenderBucket, limit: 20));
+            }, destructive: false, bucket: RenderBucket, writeLimit: 20));
         return;
 
         // Every editing tool is marked not read-only and shares EditBucket with a limit of 30.
@@ -348,7 +348,7 @@ public static class VideoTools
         static McpTool Write(UserActionRunner runner, string name, string title, string description, string action,
             JsonElement schema, Func<McpToolCall, Task<CallToolResult>> handler, bool destructive = false)
             => McpToolRegistry.Tool(name, title, description, Action(action), schema, handler,
-                readOnly: false, destructive, EditBucket, limit: 30);
+                readOnly: false, destructive, EditBucket, writeLimit: 30);
     }
 
     /// <summary>
@@ -434,17 +434,17 @@ public static class VideoTools
         {
             brand_kit_id = Ref("From video_list_brand_kits."),
             media_id = McpSchema.String("Existing Media library file id."),
-            url = McpSchema.String("Public https URL.", pattern: "^https://", maximum: 2000),
-            content_base64 = McpSchema.String("Base64 file bytes.", maximum: 14_000_000),
-            file_name = McpSchema.String("Required with URL/base64; include extension.", maximum: 200),
+            url = McpSchema.String("Public https URL.", pattern: "^https://", maxLength: 2000),
+            content_base64 = McpSchema.String("Base64 file bytes.", maxLength: 14_000_000),
+            file_name = McpSchema.String("Required with URL/base64; include extension.", maxLength: 200),
         }
         : new
         {
             project_id = Project(),
             media_id = McpSchema.String("Existing Media library file id."),
-            url = McpSchema.String("Public https URL.", pattern: "^https://", maximum: 2000),
-            content_base64 = McpSchema.String("Base64 file bytes.", maximum: 14_000_000),
-            file_name = McpSchema.String("Required with URL/base64; include extension.", maximum: 200),
+            url = McpSchema.String("Public https URL.", pattern: "^https://", maxLength: 2000),
+            content_base64 = McpSchema.String("Base64 file bytes.", maxLength: 14_000_000),
+            file_name = McpSchema.String("Required with URL/base64; include extension.", maxLength: 200),
         }, brand ? ["brand_kit_id"] : ["project_id"]);
 
     /// <summary>
@@ -461,20 +461,20 @@ public static class VideoTools
             {
                 brand_kit_id = Ref("From video_list_brand_kits."),
                 name = McpSchema.String("New name.", 1, 200),
-                description = McpSchema.String("Description.", maximum: 2000),
+                description = McpSchema.String("Description.", maxLength: 2000),
                 colors,
                 fonts,
-                voice = McpSchema.String("Default voice id.", maximum: 100),
+                voice = McpSchema.String("Default voice id.", maxLength: 100),
                 logo_asset_id = Ref("Image added to this kit with video_add_brand_asset."),
             }, ["brand_kit_id"]);
         }
         return McpSchema.Object(new
         {
             name = McpSchema.String("Brand kit name.", 1, 200),
-            description = McpSchema.String("Description.", maximum: 2000),
+            description = McpSchema.String("Description.", maxLength: 2000),
             colors,
             fonts,
-            voice = McpSchema.String("Default voice id.", maximum: 100),
+            voice = McpSchema.String("Default voice id.", maxLength: 100),
             logo_asset_id = Ref("Image added to this kit with video_add_brand_asset."),
         }, ["name"]);
     }

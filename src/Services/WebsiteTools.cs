@@ -80,7 +80,7 @@ public static class WebsiteTools
         /// The action name is prefixed here, so callers pass names without the Website Studio
         /// prefix. Missing data is sent as an empty object.
         /// </summary>
-        public Task<ActionResponse> Run(string action, object data = null) { return runner(Context, WebsiteTools.Action(action), data ?? new { }, "Website Studio"); }
+        public Task<ActionResponse> Run(string action, object data = null) { return runner.Invoke(Context, WebsiteTools.Action(action), data ?? new { }, "Website Studio"); }
         /// <summary>
         /// An error is returned in place of the data whenever the response has one.
         /// </summary>
@@ -197,7 +197,7 @@ public static class WebsiteTools
             Description = "Every block type, its defaults and style options. Start with summary=true, then request the types you will use. Read before creating or editing pages.",
             InputSchema = McpSchema.Object(new Dictionary<string, object>
             {
-                ["types"] = McpSchema.Array("Only these block types, in full.", McpSchema.String("Block type."), max: 30),
+                ["types"] = McpSchema.Array("Only these block types, in full.", McpSchema.String("Block type."), maxItems: 30),
                 ["summary"] = McpSchema.Boolean("One line per type, style option names and rules; no fields or defaults.")
             }, []),
             Action = Action("GET_DATA"),
@@ -252,7 +252,7 @@ public static class WebsiteTools
             action: "RENDER_PAGE_PREVIEW", McpSchema.Object(new Dictionary<string, object>
             {
                 ["page_id"] = PageId(),
-                ["screens"] = McpSchema.Array("Requested widths.", McpSchema.Enum("Screen width.", "phone", "tablet", "desktop"), min: 1, max: 3)
+                ["screens"] = McpSchema.Array("Requested widths.", McpSchema.Enum("Screen width.", "phone", "tablet", "desktop"), minItems: 1, maxItems: 3)
             }, ["page_id"]),
             handler: _ => Task.FromResult(McpResults.Text("Screenshots aren't available in the Workspace MCP component because it has no browser renderer. Use website_check_page instead.", true)));
 
@@ -262,7 +262,7 @@ public static class WebsiteTools
             action: "RENDER_SITE_PAGE",
             McpSchema.Object(new Dictionary<string, object>
             {
-                ["path"] = McpSchema.String("Published address, starting with /.", min: 1, max: 500, pattern: "^/"),
+                ["path"] = McpSchema.String("Published address, starting with /.", minLength: 1, maxLength: 500, pattern: "^/"),
                 ["include_html"] = McpSchema.Boolean("Also return rendered HTML, up to 40,000 characters.")
             }, ["path"]),
             handler: RenderPage);
@@ -699,7 +699,7 @@ public static class WebsiteTools
     {
         // Read tools take no write bucket and have a limit of 0.
         registry.Add(McpToolRegistry.Tool(name, title, description, WebsiteTools.Action(action), schema,
-             call => handler(new WebsiteSession(call, runner)), readOnly: true, destructive: false, writeBucket: null, writeLimit: 0));
+             call => handler(new WebsiteSession(call, runner)), readOnly: true, destructive: false, bucket: null, writeLimit: 0));
     }
 
     private static void RegisterWrites(McpToolRegistry registry, UserActionRunner runner)
@@ -707,7 +707,7 @@ public static class WebsiteTools
         // Pages.
 
         var pageSettings = PageSettings();
-        pageSettings["name"] = McpSchema.String("Page name.", min: 1, max: 200);
+        pageSettings["name"] = McpSchema.String("Page name.", minLength: 1, maxLength: 200);
         pageSettings["slug"] = Slug();
         pageSettings["blocks"] = Blocks();
         pageSettings["template_id"] = McpSchema.String("Start from this template's blocks (website_list_parts kind template).");
@@ -719,7 +719,7 @@ public static class WebsiteTools
 
         var changed = PageSettings();
         changed["page_id"] = PageId();
-        changed["name"] = McpSchema.String("Page name.", min: 1, max: 200);
+        changed["name"] = McpSchema.String("Page name.", minLength: 1, maxLength: 200);
         changed["slug"] = Slug();
         changed["blocks"] = Blocks();
         registry.Add(Write(runner, "website_update_page", "Update a page",
@@ -744,9 +744,9 @@ public static class WebsiteTools
             ["before"] = McpSchema.String("Place before this block id."),
             ["after"] = McpSchema.String("Place after this block id."),
             ["into"] = into,
-            ["field"] = McpSchema.String("Text field to patch (default Html).", max: 40),
-            ["find"] = McpSchema.String("Exact text to find.", min: 1, max: 20000),
-            ["replace"] = McpSchema.String("Replacement text.", max: 200000),
+            ["field"] = McpSchema.String("Text field to patch (default Html).", maxLength: 40),
+            ["find"] = McpSchema.String("Exact text to find.", minLength: 1, maxLength: 20000),
+            ["replace"] = McpSchema.String("Replacement text.", maxLength: 200000),
             ["all"] = McpSchema.Boolean("Replace every match.")
         }, ["op"]);
 
@@ -756,7 +756,7 @@ public static class WebsiteTools
             McpSchema.Object(new Dictionary<string, object>
             {
                 ["page_id"] = PageId(),
-                ["operations"] = McpSchema.Array("One to 50 operations.", operation, min: 1, max: 50)
+                ["operations"] = McpSchema.Array("One to 50 operations.", operation, minItems: 1, maxItems: 50)
             }, ["page_id", "operations"]), handler: EditBlocks));
 
         registry.Add(Write(runner, "website_publish_page", "Publish or unpublish a page",
@@ -811,10 +811,10 @@ public static class WebsiteTools
             {
                 ["kind"] = Kind(),
                 ["part_id"] = WebsiteTools.PartRef(),
-                ["name"] = McpSchema.String("Required when creating.", min: 1, max: 200),
-                ["description"] = McpSchema.String("Description.", max: 500),
+                ["name"] = McpSchema.String("Required when creating.", minLength: 1, maxLength: 200),
+                ["description"] = McpSchema.String("Description.", maxLength: 500),
                 ["blocks"] = Blocks(),
-                ["html"] = McpSchema.String("HTML instead of blocks.", max: 100000)
+                ["html"] = McpSchema.String("HTML instead of blocks.", maxLength: 100000)
             }, ["kind"]), handler: SavePart));
 
         registry.Add(Write(runner, "website_delete_part", "Delete a site part",
@@ -842,14 +842,14 @@ public static class WebsiteTools
             "HWS_PROVIDER_MEDIA_UPLOAD_MEDIA",
             McpSchema.Object(new Dictionary<string, object>
             {
-                ["file_name"] = McpSchema.String("File name with extension, e.g. team.jpg.", min: 1, max: 200),
-                ["url"] = McpSchema.String("Public https image URL.", max: 2000, pattern: "^https://"),
-                ["content_base64"] = McpSchema.String("Base64 image bytes.", max: 36000000),
-                ["content_type"] = McpSchema.String("Image MIME type.", max: 100),
-                ["title"] = McpSchema.String("Media title.", max: 200)
+                ["file_name"] = McpSchema.String("File name with extension, e.g. team.jpg.", minLength: 1, maxLength: 200),
+                ["url"] = McpSchema.String("Public https image URL.", maxLength: 2000, pattern: "^https://"),
+                ["content_base64"] = McpSchema.String("Base64 image bytes.", maxLength: 36000000),
+                ["content_type"] = McpSchema.String("Image MIME type.", maxLength: 100),
+                ["title"] = McpSchema.String("Media title.", maxLength: 200)
             }, ["file_name"]),
             call => AddImage(new WebsiteSession(call, runner)), readOnly: false, destructive: false,
-            writeBucket: WebsiteTools.WriteBucket, writeLimit: 60));
+            bucket: WebsiteTools.WriteBucket, writeLimit: 60));
 
         // Themes.
 
@@ -893,7 +893,7 @@ public static class WebsiteTools
             action: "RENAME_THEME", McpSchema.Object(new Dictionary<string, object>
             {
                 ["theme_id"] = WebsiteTools.ThemeRef(),
-                ["name"] = McpSchema.String("New name.", min: 1, max: 120)
+                ["name"] = McpSchema.String("New name.", minLength: 1, maxLength: 120)
             }, ["theme_id", "name"]),
             handler: async session =>
             {
@@ -909,7 +909,7 @@ public static class WebsiteTools
             action: "DUPLICATE_THEME", McpSchema.Object(new Dictionary<string, object>
             {
                 ["theme_id"] = WebsiteTools.ThemeRef(),
-                ["name"] = McpSchema.String("Optional new name.", min: 1, max: 120)
+                ["name"] = McpSchema.String("Optional new name.", minLength: 1, maxLength: 120)
             }, ["theme_id"]),
             handler: async session =>
             {
@@ -960,8 +960,8 @@ public static class WebsiteTools
         var tagSchema = McpSchema.RawObject("Analytics or marketing tag.", new Dictionary<string, object>
         {
             ["Provider"] = McpSchema.Enum("Tag provider.", "META_PIXEL", "GOOGLE_TAG"),
-            ["ExternalId"] = McpSchema.String("External tag id.", min: 1, max: 40),
-            ["Name"] = McpSchema.String("Tag name.", max: 120),
+            ["ExternalId"] = McpSchema.String("External tag id.", minLength: 1, maxLength: 40),
+            ["Name"] = McpSchema.String("Tag name.", maxLength: 120),
             ["Enabled"] = McpSchema.Boolean("Whether enabled."),
             ["Id"] = McpSchema.String("Existing tag id.")
         }, ["Provider", "ExternalId"]);
@@ -969,7 +969,7 @@ public static class WebsiteTools
             "Sets tags and cookie consent (admins). Tags run only after visitor acceptance; publish_new_policy asks visitors again.",
             action: "SAVE_TRACKING", McpSchema.Object(new Dictionary<string, object>
             {
-                ["tags"] = McpSchema.Array("The full tag list.", tagSchema, max: 20),
+                ["tags"] = McpSchema.Array("The full tag list.", tagSchema, maxItems: 20),
                 ["consent"] = McpSchema.RawObject("Consent values to merge."),
                 ["child_directed"] = McpSchema.Boolean("The site is aimed at children; marketing tags are refused."),
                 ["publish_new_policy"] = McpSchema.Boolean("Ask every visitor for consent again.")
@@ -1153,7 +1153,7 @@ public static class WebsiteTools
         if (failed != null) return failed;
 
         // The link belongs with the picture so the caller can paste it straight into image data.
-        var urlResult = await session.Runner(session.Context, "HWS_PROVIDER_MEDIA_GET_MEDIA_URL_BY_ID", new { Id = mediaId }, "Media");
+        var urlResult = await session.Runner.Invoke(session.Context, "HWS_PROVIDER_MEDIA_GET_MEDIA_URL_BY_ID", new { Id = mediaId }, "Media");
         // The link is read from Url, then URL, or taken as a plain string when the response isn't
         // an object.
         var url = WebsiteTools.Node(urlResult.Data) is JsonObject link
@@ -1240,17 +1240,17 @@ public static class WebsiteTools
     {
         return new Dictionary<string, object>
         {
-            ["description"] = McpSchema.String("Shown by search engines and link previews.", max: 500),
+            ["description"] = McpSchema.String("Shown by search engines and link previews.", maxLength: 500),
             ["navbar_id"] = McpSchema.Nullable(McpSchema.String("Navbar id; null for none.")),
             ["footer_id"] = McpSchema.Nullable(McpSchema.String("Footer id; null for none.")),
             ["layout"] = McpSchema.Enum("stack (default): responsive blocks; free: positioned blocks.", "stack", "free"),
             ["show_in_search"] = McpSchema.Boolean("Let search engines list it (default true)."),
             ["sign_in_required"] = McpSchema.Boolean("Only signed-in visitors may open it."),
             ["page_background"] = McpSchema.Nullable(McpSchema.String("Page colour as #RRGGBB.", pattern: "^#[0-9A-Fa-f]{3,8}$")),
-            ["page_font"] = McpSchema.Nullable(McpSchema.String("A page font key: " + string.Join(", ", WebsiteCatalogue.PageFonts.Select(item => item.Key).Where(key => key.Length > 0)) + "; null for default.", max: 40)),
+            ["page_font"] = McpSchema.Nullable(McpSchema.String("A page font key: " + string.Join(", ", WebsiteCatalogue.PageFonts.Select(item => item.Key).Where(key => key.Length > 0)) + "; null for default.", maxLength: 40)),
             ["full_width"] = McpSchema.Boolean("No space around the page."),
-            ["seo_title"] = McpSchema.Nullable(McpSchema.String("Search result and tab title.", max: 120)),
-            ["share_image"] = McpSchema.Nullable(McpSchema.String("https or /media/ share image address (1200×630).", max: 2000)),
+            ["seo_title"] = McpSchema.Nullable(McpSchema.String("Search result and tab title.", maxLength: 120)),
+            ["share_image"] = McpSchema.Nullable(McpSchema.String("https or /media/ share image address (1200×630).", maxLength: 2000)),
             ["test_page"] = McpSchema.Boolean("A test page never shown to visitors, even if published.")
         };
     }
@@ -1347,13 +1347,13 @@ public static class WebsiteTools
     private static object Blocks()
     {
         const string Description = "The page's blocks, top to bottom: { type, data, style? } (website_describe_blocks). Fields left out start as the type's defaults; ids are made for you.";
-        return McpSchema.Array(Description, McpSchema.RawObject("A page block."), max: 500);
+        return McpSchema.Array(Description, McpSchema.RawObject("A page block."), maxItems: 500);
     }
 
     private static object Slug()
     {
         // Matches what Slugify produces: no leading, trailing or doubled dashes.
-        return McpSchema.String("Lower-case letters, digits and single dashes, e.g. about-us.", max: 120, pattern: "^[a-z0-9]+(?:-[a-z0-9]+)*$");
+        return McpSchema.String("Lower-case letters, digits and single dashes, e.g. about-us.", maxLength: 120, pattern: "^[a-z0-9]+(?:-[a-z0-9]+)*$");
     }
 
     /// <summary>
@@ -1363,6 +1363,6 @@ public static class WebsiteTools
     private static McpTool Write(UserActionRunner runner, string name, string title, string description, string action, JsonElement schema, Func<WebsiteSession, Task<CallToolResult>> handler, bool destructive = false)
     {
         return McpToolRegistry.Tool(name, title, description, Action(action), schema,
-             call => handler(new WebsiteSession(call, runner)), readOnly: false, destructive: destructive, writeBucket: WebsiteTools.WriteBucket, writeLimit: 60);
+             call => handler(new WebsiteSession(call, runner)), readOnly: false, destructive: destructive, bucket: WebsiteTools.WriteBucket, writeLimit: 60);
     }
 }
