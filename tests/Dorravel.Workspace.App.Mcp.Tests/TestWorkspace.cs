@@ -25,7 +25,8 @@ public sealed class TestWorkspace
 
     public WorkspaceContext Host { get; } = new("HWS_APP_MCP", AppContext.BaseDirectory);
     public McpApp App { get; }
-    public HttpContext? Http => _accessor.HttpContext;
+    /// <summary>The last request, kept here since the accessor's value does not flow back to the caller.</summary>
+    public HttpContext? Http { get; private set; }
 
     public static async Task<TestWorkspace> Installed()
     {
@@ -41,12 +42,14 @@ public sealed class TestWorkspace
     public HttpContext Request(string? token)
     {
         var http = new DefaultHttpContext { RequestServices = new ServiceCollection().AddSingleton(Host).BuildServiceProvider() };
+        http.Request.Scheme = "https";
+        http.Request.Host = new HostString("workspace.test");
         if (token is not null)
         {
             http.Request.Headers.Authorization = "Bearer " + token;
             http.User = Host.Users.SignIn(token) ?? new ClaimsPrincipal(new ClaimsIdentity());
         }
-        _accessor.HttpContext = http;
+        _accessor.HttpContext = Http = http;
         return http;
     }
 
