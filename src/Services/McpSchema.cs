@@ -23,16 +23,17 @@ public static class McpSchema
     {
         type = "object",
         properties,
-        required = required.Length == 0 ? null : PropertyNames(required),
+        required = required.Length == 0 ? null : PropertyNames(required, properties),
         additionalProperties = false,
     });
 
     /// <summary>
     /// Required names go through the same camelCase policy as the anonymous-type properties, so
-    /// "TimeoutMs" is listed as "timeoutMs" and matches its property.
+    /// "TimeoutMs" is listed as "timeoutMs" and matches its property. Dictionary keys are written as
+    /// they are, and so are the names required of them.
     /// </summary>
-    private static string[] PropertyNames(System.Collections.Generic.IEnumerable<string> names)
-        => names.Select(name => Options.PropertyNamingPolicy?.ConvertName(name) ?? name).ToArray();
+    private static string[] PropertyNames(System.Collections.Generic.IEnumerable<string> names, object? properties)
+        => names.Select(name => properties is System.Collections.IDictionary ? name : Options.PropertyNamingPolicy?.ConvertName(name) ?? name).ToArray();
 
     /// <summary>
     /// Closed and with no properties, so only an empty object conforms.
@@ -61,7 +62,7 @@ public static class McpSchema
         => new
         {
             type = "object", description, properties,
-            required = required == null ? null : PropertyNames(required),
+            required = required == null ? null : PropertyNames(required, properties),
             additionalProperties = true,
         };
 
