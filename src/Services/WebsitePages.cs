@@ -198,7 +198,7 @@ public static class WebsitePages
                     return EditProblem($"{where}: {problem}");
                 }
 
-                var added = checked_.Blocks[0]!.AsObject();
+                var added = checked_.Blocks[0]!.DeepClone().AsObject();
                 place.List.Insert(place.Index, added);
                 changed.Add(Text(added["id"]));
                 continue;

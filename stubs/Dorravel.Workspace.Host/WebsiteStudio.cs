@@ -68,7 +68,8 @@ public sealed class WebsiteStudio
                 if (_database.Collection(Database.Text(data["Collection"])) is not { } rows) return NoCollection(data);
                 var row = data["Data"] as JsonObject ?? [];
                 row["CreatedBy"] = user?.Id.ToString();
-                row["CreatedOn"] = row["LastUpdatedOn"] = DateTime.UtcNow;
+                row["CreatedOn"] = DateTime.UtcNow;
+                row["LastUpdatedOn"] = DateTime.UtcNow;
                 row["Revision"] = 1;
                 row["PublishedRevision"] = row["IsDraft"]?.GetValueKind() == JsonValueKind.False ? 1 : 0;
                 return WorkspaceContext.Ok(new { Id = Database.Insert(rows, row) });
