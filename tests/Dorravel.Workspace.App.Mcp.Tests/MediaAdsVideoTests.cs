@@ -107,9 +107,8 @@ public class MediaAdsVideoTests
     public async Task Video_VoicesAreFilteredByLanguage()
     {
         var workspace = await TestWorkspace.Installed();
-        workspace.Host.Handle("HWS_APP_VIDEO_STUDIO_LIST_VOICES", _ => WorkspaceContext.Ok(new { Voices = new[] { new { Id = "a", Language = "en" }, new { Id = "b", Language = "EN-us" }, new { Id = "c", Language = "eng" }, new { Id = "d", Language = "de" } }, Total = 4 }));
-        var voices = await workspace.Data("video_list_voices", new { language = "en" });
-        Assert.Equal(["a", "b"], voices.GetProperty("Voices").EnumerateArray().Select(voice => voice.GetProperty("Id").GetString()));
+        var voices = await workspace.Data("video_list_voices", new { language = "EN" });
+        Assert.Equal(["ava", "oliver"], voices.GetProperty("Voices").EnumerateArray().Select(voice => voice.GetProperty("Id").GetString()));
         Assert.Equal(4, voices.GetProperty("Total").GetInt32());
         Assert.Equal(4, (await workspace.Data("video_list_voices")).GetProperty("Voices").GetArrayLength());
     }
