@@ -114,7 +114,7 @@ public static class AdsTools
                     data["Email"] = false;
                 }
                 return await runner.Run(call.Context, Action("SEND_DAILY_REPORT"), data, "Ads");
-            }, destructive: false));
+            }, readOnly: false, destructive: false));
 
         // ===== Posting: everything stops at a draft until an approver approves. ===
 

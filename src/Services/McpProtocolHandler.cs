@@ -32,7 +32,7 @@ public sealed class McpProtocolHandler
             // Cloned so the id stays usable after the request's document is gone. Errors raised
             // before this point carry a default id.
             if (request.TryGetProperty("id", out var rawId)) id = rawId.Clone();
-            if (!request.TryGetProperty("jsonrpc", out var version) || version.GetString() != "2.0" ||
+            if (!request.TryGetProperty("jsonrpc", out var version) || version.ValueKind != JsonValueKind.String || version.GetString() != "2.0" ||
                 !request.TryGetProperty("method", out var methodElement) || methodElement.ValueKind != JsonValueKind.String)
             { return McpApiResults.Error(id, -32600, "Invalid Request."); }
             var method = methodElement.GetString()!;

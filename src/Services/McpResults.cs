@@ -52,9 +52,9 @@ public static class McpResults
 
     public static object? Redact(object? value) => value is JsonElement element ? RedactElement(element) : RedactElement(McpSchema.Element(value));
 
-    private static object? RedactElement(JsonElement element)
+    private static object? RedactElement(JsonElement element, bool sensitive = false)
     {
-        if (element.ValueKind == JsonValueKind.Array) return element.EnumerateArray().Select(RedactElement).ToArray();
+        if (element.ValueKind == JsonValueKind.Array) return element.EnumerateArray().Where(item => !sensitive || item.ValueKind is JsonValueKind.Object or JsonValueKind.Array).Select(item => RedactElement(item, sensitive)).ToArray();
         if (element.ValueKind == JsonValueKind.Object)
         {
             var result = new Dictionary<string, object?>();
@@ -63,8 +63,8 @@ public static class McpResults
                 var nested = property.Value.ValueKind is JsonValueKind.Object or JsonValueKind.Array;
                 // Names match by substring, so scalars such as "tokenCount" or "userPassword" are
                 // dropped too. Objects and arrays under such names are kept and redacted
-                // recursively.
-                if (!Sensitive.IsMatch(property.Name) || nested) result[property.Name] = RedactElement(property.Value);
+                // recursively, without the scalars of those arrays.
+                if (!Sensitive.IsMatch(property.Name) || nested) result[property.Name] = RedactElement(property.Value, Sensitive.IsMatch(property.Name));
                 // else: value omitted entirely.
             }
             return result;

@@ -26,14 +26,15 @@ public static class McpSchemaValidator
                 foreach (var item in required.EnumerateArray())
                 {
                     var name = item.GetString();
-                    // A required argument that is present but set to null counts as missing.
-                    if (name is not null && (!value.TryGetProperty(name, out var property) || property.ValueKind == JsonValueKind.Null)) return $"{path}.{name} is required.";
+                    // A required argument that is present but set to null counts as missing. Names
+                    // are compared ignoring case here too.
+                    if (name is not null && !value.EnumerateObject().Any(property => property.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && property.Value.ValueKind != JsonValueKind.Null)) return $"{path}.{name} is required.";
                 }
-            // Only declared properties are checked in depth. Errors carry the full path, such as
-            // "arguments.items[2].name".
+            // Only declared properties are checked in depth, their names matched ignoring case as
+            // above. Errors carry the full path, such as "arguments.items[2].name".
             if (schema.TryGetProperty("properties", out properties))
                 foreach (var property in properties.EnumerateObject())
-                    if (value.TryGetProperty(property.Name, out var child)) { var error = Validate(property.Value, child, $"{path}.{property.Name}"); if (error is not null) return error; }
+                    foreach (var child in value.EnumerateObject().Where(item => item.Name.Equals(property.Name, StringComparison.OrdinalIgnoreCase))) { var error = Validate(property.Value, child.Value, $"{path}.{child.Name}"); if (error is not null) return error; }
         }
         if (value.ValueKind == JsonValueKind.String)
         {

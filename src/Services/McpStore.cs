@@ -14,8 +14,8 @@ public sealed class McpStore(IComponentContext context)
     private const string AuditCollection = "HWS_APP_MCP_AUDIT";
     private readonly IComponentContext _context = context;
     /// <summary>
-    /// One semaphore per user, bucket and hour key makes callers in this process take turns. The
-    /// conditional update below guards against writers in other processes.
+    /// One semaphore per user and bucket, kept across hours, makes callers in this process take
+    /// turns. The conditional update below guards against writers in other processes.
     /// </summary>
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
 
@@ -25,7 +25,7 @@ public sealed class McpStore(IComponentContext context)
         // new hour starts a fresh key with a count of zero.
         var hour = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 3600;
         var key = $"{userId:N}:{bucket}:{hour}";
-        var gate = Locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+        var gate = Locks.GetOrAdd($"{userId:N}:{bucket}", _ => new SemaphoreSlim(1, 1));
         await gate.WaitAsync();
         try
         {

@@ -44,6 +44,9 @@ public class CoreJobTests
         Assert.Equal("HWS_APP_VIDEO_STUDIO_DUPLICATE_PROJECT", ran.GetProperty("Action").GetString());
         Assert.Equal("""{"ProjectId":"p1"}""", ran.GetProperty("Data").GetRawText());
         Assert.Equal("p1", (await workspace.Data("workspace_hws_app_ads_manager_get_audiences", new { ProjectId = "p1" })).GetProperty("Data").GetProperty("ProjectId").GetString());
+        // A read word beside a destructive one still needs confirm.
+        workspace.Host.GetAllComponents().Apps.Single(app => app.Code == "HWS_APP_VIDEO_STUDIO").Backend.Actions.Add(new() { Name = "HWS_APP_VIDEO_STUDIO_REMOVE_FROM_LIST" });
+        Assert.StartsWith("Not run.", await workspace.Refusal("workspace_hws_app_video_studio_remove_from_list", new { ProjectId = "p1" }));
     }
 
     [Fact]
@@ -131,6 +134,7 @@ public class CoreJobTests
         Assert.Equal("arguments.media_id is required.", await workspace.Refusal("media_get_url"));
         Assert.Equal("arguments.media_id has an invalid format.", await workspace.Refusal("media_get_url", new { media_id = "x" }));
         Assert.Equal("arguments.extra is not an allowed argument.", await workspace.Refusal("media_get_url", new { extra = 1 }));
+        Assert.Equal("arguments.Since has an invalid format.", await workspace.Refusal("ads_list_campaigns", new { project_id = "p1", Since = "yesterday" }));
         var schema = McpSchema.Object(new { items = McpSchema.Array("Items.", McpSchema.Integer("Item.", 1, 5), maxItems: 3), name = McpSchema.String("Name.", 2) }, "name");
         Assert.Equal("arguments.items[1] is above the maximum.", McpSchemaValidator.Validate(schema, JsonSerializer.SerializeToElement(new { items = new[] { 1, 9, 0 }, name = "x" })));
         Assert.Equal("arguments.name is too short.", McpSchemaValidator.Validate(schema, JsonSerializer.SerializeToElement(new { name = "x" })));

@@ -69,15 +69,18 @@ public class MediaAdsVideoTests
         workspace.Host.Handle("HWS_APP_ADS_MANAGER_SYNC_NOW", _ => WorkspaceContext.Fail("META_DOWN", "Meta said password=hunter2"));
         Assert.Equal("""{"Connected":true,"Page":{"Name":"Shop"}}""", (await workspace.Data("ads_check_connection", new { project_id = "p" })).GetRawText());
         Assert.Equal("Ads refused the request (META_DOWN): Meta said password=[secret]", await workspace.Refusal("ads_sync_now", new { project_id = "p" }));
+        workspace.Host.Handle("HWS_APP_ADS_MANAGER_GET_PROJECT", _ => WorkspaceContext.Ok(new { Name = "Shop", Tokens = new[] { "EAAB1", "EAAB2" } }));
+        Assert.Equal("""{"Name":"Shop","Tokens":[]}""", (await workspace.Data("ads_get_project", new { project_id = "p" })).GetRawText());
     }
 
     [Fact]
     public async Task Video_ChecksTimelineRenderAndStyleBeforeTheActionRuns()
     {
         var workspace = await TestWorkspace.Installed();
-        Assert.Equal("Unknown clip type wobble.", await workspace.Refusal("video_save_timeline", new { project_id = "v", version = 1, scenes = new[] { new { Clips = new[] { new { Type = "wobble" } } } } }));
+        Assert.Equal("arguments.scenes[0].Clips[0].Type is not one of the allowed values.", await workspace.Refusal("video_save_timeline", new { project_id = "v", version = 1, scenes = new[] { new { Clips = new[] { new { Type = "wobble" } } } } }));
         Assert.Equal("A poll clip needs Props.items (see video_describe_clip_types).", await workspace.Refusal("video_save_timeline", new { project_id = "v", version = 1, scenes = new[] { new { Clips = new[] { new { Type = "poll", Props = new { question = "?" } } } } } }));
         Assert.Equal("HWS_APP_VIDEO_STUDIO_SAVE_TIMELINE", (await workspace.Data("video_save_timeline", new { project_id = "v", version = 1, scenes = new[] { new { Clips = new[] { new { Type = "logo" } } } } })).GetProperty("Action").GetString());
+        Assert.Equal("HWS_APP_VIDEO_STUDIO_SAVE_VOICE_LINES", (await workspace.Data("video_set_voice_lines", new { project_id = "v", lines = new[] { new { Text = "Hi" } } })).GetProperty("Action").GetString());
         Assert.StartsWith("Not queued.", await workspace.Refusal("video_render", new { project_id = "v", kind = "FINAL" }));
         Assert.StartsWith("A STILL render needs `at`", await workspace.Refusal("video_render", new { project_id = "v", kind = "STILL" }));
         Assert.Equal("""{"ProjectId":"v","Kind":"STILL","At":2.5}""", (await workspace.Data("video_render", new { project_id = "v", kind = "STILL", at = 2.5, confirm = true })).GetProperty("Data").GetRawText());
