@@ -63,8 +63,8 @@ public static class DynamicTools
     {
         var operation = action.Name.StartsWith(component.Code + "_", StringComparison.OrdinalIgnoreCase)
             ? action.Name[(component.Code.Length + 1)..] : action.Name;
-        var readOnly = ReadAction.IsMatch(operation) && !DestructiveAction.IsMatch(operation);
         var destructive = DestructiveAction.IsMatch(operation);
+        var readOnly = ReadAction.IsMatch(operation) && !destructive;
         // Prefer the title from the component's frontend action entry;
         // fall back to a Title-Cased operation name only when the entry
         // does not supply one.
