@@ -91,7 +91,7 @@ public sealed class McpApp : DorravelWorkspaceAppBase, IMcpApp
         // A 405 response must list the accepted methods. POST is the only one here.
         _httpContextAccessor.HttpContext?.Response.Headers.Append("Allow", "POST");
         var content = new Microsoft.AspNetCore.Mvc.ContentResult();
-        content.StatusCode = 405;
+        content.StatusCode = StatusCodes.Status405MethodNotAllowed;
         content.ContentType = "application/json";
         content.Content = "{\"error\":\"method_not_allowed\",\"error_description\":\"Use POST for MCP requests.\"}";
         return Task.FromResult(McpApiResults.Handled(content));
@@ -110,7 +110,7 @@ public sealed class McpApp : DorravelWorkspaceAppBase, IMcpApp
                 var res = await componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
                 {
                     Action = Provider().Database().CreateCollectionUsingDefinitionFileObject,
-                    Data = new global::Dorravel.Workspace.Abstractions.Providers.Database.CreateCollectionUsingDefinitionFileObjectModel { CollectionDefinition = componentContext.Storage.ReadFileFromInstallation(file) }
+                    Data = new CreateCollectionUsingDefinitionFileObjectModel { CollectionDefinition = componentContext.Storage.ReadFileFromInstallation(file) }
                 });
                 // The first failure is returned at once. Collections already created earlier in
                 // the loop stay in place.
@@ -128,7 +128,7 @@ public sealed class McpApp : DorravelWorkspaceAppBase, IMcpApp
                 var res = await componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
                 {
                     Action = Provider().Database().InsertCollectionInformation,
-                    Data = new global::Dorravel.Workspace.Abstractions.Providers.Database.InsertCollectionInformationModel { CollectionDefinition = componentContext.Storage.ReadFileFromInstallation(file) }
+                    Data = new InsertCollectionInformationModel { CollectionDefinition = componentContext.Storage.ReadFileFromInstallation(file) }
                 });
                 // Stops at the first failed insert, like the schema phase.
                 if (!res.Success)
@@ -159,7 +159,7 @@ public sealed class McpApp : DorravelWorkspaceAppBase, IMcpApp
                 var res = await componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
                 {
                     Action = Provider().Database().DeleteCollectionInformation,
-                    Data = new global::Dorravel.Workspace.Abstractions.Providers.Database.DeleteCollectionInformationModel { Code = GetCode(), CollectionName = collection }
+                    Data = new DeleteCollectionInformationModel { Code = GetCode(), CollectionName = collection }
                 });
                 if (!res.Success)
                 {
@@ -171,7 +171,7 @@ public sealed class McpApp : DorravelWorkspaceAppBase, IMcpApp
                 var res = await componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
                 {
                     Action = Provider().Database().DeleteCollection,
-                    Data = new global::Dorravel.Workspace.Abstractions.Providers.Database.DeleteCollectionModel { Collection = collection }
+                    Data = new DeleteCollectionModel { Collection = collection }
                 });
                 if (!res.Success)
                 {
