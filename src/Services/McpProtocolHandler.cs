@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Dorravel.Workspace.Abstractions.Core;
 using Dorravel.Workspace.App.Mcp.Extensions;
 using Dorravel.Workspace.App.Mcp.Models;
+using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 
 namespace Dorravel.Workspace.App.Mcp.Services;
@@ -28,20 +29,20 @@ public sealed class McpProtocolHandler
         try
         {
             var request = input is JsonElement element ? element : McpSchema.Element(input!);
-            if (request.ValueKind != JsonValueKind.Object) return McpApiResults.Error(id, -32600, "Invalid Request: expected one JSON-RPC object.");
+            if (request.ValueKind != JsonValueKind.Object) return McpApiResults.Error(id, (int)McpErrorCode.InvalidRequest, "Invalid Request: expected one JSON-RPC object.");
             // Cloned so the id stays usable after the request's document is gone. Errors raised
             // before this point carry a default id.
             if (request.TryGetProperty("id", out var rawId)) id = rawId.Clone();
             if (!request.TryGetProperty("jsonrpc", out var version) || version.ValueKind != JsonValueKind.String || version.GetString() != "2.0" ||
                 !request.TryGetProperty("method", out var methodElement) || methodElement.ValueKind != JsonValueKind.String)
-            { return McpApiResults.Error(id, -32600, "Invalid Request."); }
+            { return McpApiResults.Error(id, (int)McpErrorCode.InvalidRequest, "Invalid Request."); }
             var method = methodElement.GetString()!;
             // A message without an id is a notification and gets no response, even when its method
             // is unknown.
             var isNotification = !request.TryGetProperty("id", out _);
             request.TryGetProperty("params", out var parameters);
             // Anything under notifications/ gets no response, even when it carries an id.
-            if (method.StartsWith("notifications/", System.StringComparison.Ordinal)) return null;
+            if (method.StartsWith("notifications/", StringComparison.Ordinal)) return null;
             if (isNotification) return null; // only notifications carry no id
             object? result = method switch
             {
@@ -53,10 +54,10 @@ public sealed class McpProtocolHandler
             };
             // Only unknown methods produce null here. Ping answers with an empty object, so it is
             // not reported as a missing method.
-            return result == null ? McpApiResults.Error(id, -32601, "Method not found.") : McpApiResults.Success(result, id);
+            return result == null ? McpApiResults.Error(id, (int)McpErrorCode.MethodNotFound, "Method not found.") : McpApiResults.Success(result, id);
         }
-        catch (JsonException) { return McpApiResults.Error(id, -32700, "Parse error."); }
-        catch { return McpApiResults.Error(id, -32603, "Internal error."); }
+        catch (JsonException) { return McpApiResults.Error(id, (int)McpErrorCode.ParseError, "Parse error."); }
+        catch { return McpApiResults.Error(id, (int)McpErrorCode.InternalError, "Internal error."); }
     }
 
     private static object Initialize(JsonElement parameters)
