@@ -159,8 +159,7 @@ public static class WebsitePages
             var taken = Taken();
             // A JsonNode can have only one parent, and block already sits in the page. It is
             // cloned before being wrapped in a JsonArray so that it isn't detached from the page.
-            JsonNode owner = block.DeepClone();
-            foreach (var id in IdsIn(new JsonArray(owner)))
+            foreach (var id in IdsIn(new JsonArray(block.DeepClone())))
             {
                 taken.Remove(id);
             }
@@ -184,12 +183,12 @@ public static class WebsitePages
                 JsonNode? value = operation["block"]?.DeepClone();
                 // fill is on and the page's current ids count as taken. A clashing id is silently
                 // replaced, so Changed reports the id the block actually got.
-                var checked_ = CheckBlocks(new JsonArray(value), taken: Taken());
-                if (!checked_.Success)
+                var check = CheckBlocks(new JsonArray(value), taken: Taken());
+                if (!check.Success)
                 {
                     // On failure Blocks is empty and Changed lists only the earlier operations,
                     // and the page copy is dropped.
-                    return new EditResult(false, [], changed, PrefixProblems(checked_.Problems, where, "block"));
+                    return new EditResult(false, [], changed, PrefixProblems(check.Problems, where, "block"));
                 }
 
                 var (place, problem) = Target(blocks, operation);
@@ -198,7 +197,7 @@ public static class WebsitePages
                     return EditProblem($"{where}: {problem}");
                 }
 
-                var added = checked_.Blocks[0]!.DeepClone().AsObject();
+                var added = check.Blocks[0]!.DeepClone().AsObject();
                 place.List.Insert(place.Index, added);
                 changed.Add(Text(added["id"]));
                 continue;
@@ -327,8 +326,8 @@ public static class WebsitePages
                 case "move":
                 {
                     var intoPlace = operation["into"] as JsonObject;
-                    var parent = intoPlace is not null ? Text(intoPlace["row_id"]) : Text(operation["before"] ?? operation["after"]);
-                    if (parent.Length > 0 && Contains(block, parent))
+                    var targetId = intoPlace is not null ? Text(intoPlace["row_id"]) : Text(operation["before"] ?? operation["after"]);
+                    if (targetId.Length > 0 && Contains(block, targetId))
                     {
                         return EditProblem($"{where}: a block can't move into itself");
                     }
@@ -452,8 +451,8 @@ public static class WebsitePages
             }
             foreach (var field in textFields)
             {
-                var text_ = Text(data[field]);
-                foreach (var href in Hrefs(text_))
+                var fieldText = Text(data[field]);
+                foreach (var href in Hrefs(fieldText))
                 {
                     if (href.Length > 0)
                     {
@@ -465,7 +464,7 @@ public static class WebsitePages
                 // aren't counted a second time.
                 if (type != "Heading" && type != "Hero")
                 {
-                    foreach (var (level, heading) in HtmlHeadings(text_))
+                    foreach (var (level, heading) in HtmlHeadings(fieldText))
                     {
                         headings.Add($"{level}: {Short(heading, 120)}");
                         if (level == "h1")
@@ -475,7 +474,7 @@ public static class WebsitePages
                     }
                 }
 
-                foreach (var picture in Images(text_))
+                foreach (var picture in Images(fieldText))
                 {
                     images++;
                     if (picture.MissingAlt)
@@ -560,19 +559,19 @@ public static class WebsitePages
         // The greedy group runs to the last </body>. Without a body, the whole text is examined.
         var body = Regex.Match(html, "<body[\\s\\S]*?>([\\s\\S]*)</body>", RegexOptions.IgnoreCase);
         var region = body.Success ? body.Groups[1].Value : html;
-        var description = Text2("<title[^>]*>([\\s\\S]*?)</title>", html) is { } title ? PlainText(title) : string.Empty;
+        var title = FirstCapture("<title[^>]*>([\\s\\S]*?)</title>", html) is { } titleText ? PlainText(titleText) : string.Empty;
         // This matches only when name comes before content.
-        var meta = Text2("<meta\\s+name=[\"']description[\"']\\s+content=[\"']([^\"']*)[\"']", html) ?? string.Empty;
+        var metaDescription = FirstCapture("<meta\\s+name=[\"']description[\"']\\s+content=[\"']([^\"']*)[\"']", html) ?? string.Empty;
         var headings = HtmlHeadings(region).Select(item => $"{item.Level}: {Short(item.Text, 120)}").ToList();
         var links = Hrefs(region).Distinct();
         var images = Images(region);
         var plain = PlainText(region);
         var issues = new List<string>();
-        if (description.Length == 0)
+        if (title.Length == 0)
         {
             issues.Add("no <title>");
         }
-        if (meta.Length == 0)
+        if (metaDescription.Length == 0)
         {
             issues.Add("no meta description (set the page's Description)");
         }
@@ -606,9 +605,9 @@ public static class WebsitePages
 
         var summary = new Dictionary<string, object?>
         {
-            ["Title"] = description,
-            ["Description"] = meta,
-            ["Canonical"] = Text2("<link\\s+rel=[\"']canonical[\"']\\s+href=[\"']([^\"']*)[\"']", html),
+            ["Title"] = title,
+            ["Description"] = metaDescription,
+            ["Canonical"] = FirstCapture("<link\\s+rel=[\"']canonical[\"']\\s+href=[\"']([^\"']*)[\"']", html),
             ["Indexable"] = !Regex.IsMatch(html, "<meta\\s+name=[\"']robots[\"']\\s+content=[\"'][^\"']*noindex", RegexOptions.IgnoreCase),
             ["Headings"] = headings.Take(60).ToArray(),
             ["Links"] = links.Take(100).ToArray(),
@@ -825,7 +824,7 @@ public static class WebsitePages
 
             // A missing or non-positive width splits evenly. For example, 3 columns give
             // Math.Round(33.33) = 33.
-            var width = Number(column["width"], out var number) && number > 0 ? number : Math.Round((double)100 / columns.Count);
+            var width = Number(column["width"], out var number) && number > 0 ? number : Math.Round(100.0 / columns.Count);
             var kept = new JsonArray();
             if (column["blocks"] is JsonArray inner)
             {
@@ -833,10 +832,10 @@ public static class WebsitePages
                 // clashes with one of them gets a new id.
                 for (var slotIndex = 0; slotIndex < inner.Count; slotIndex++)
                 {
-                    var block_ = CheckBlock(inner[slotIndex], $"{slot}.blocks[{slotIndex}]", depth + 1, state);
-                    if (block_ is not null)
+                    var checkedBlock = CheckBlock(inner[slotIndex], $"{slot}.blocks[{slotIndex}]", depth + 1, state);
+                    if (checkedBlock is not null)
                     {
-                        kept.Add(block_);
+                        kept.Add(checkedBlock);
                     }
                 }
             }
@@ -922,14 +921,13 @@ public static class WebsitePages
     /// <summary>A page stored as plain text or HTML shows as one Html block.</summary>
     private static JsonArray HtmlBlock(string html)
     {
-        JsonNode block = new JsonObject
+        return [new JsonObject
         {
             ["id"] = NewBlockId(),
             ["type"] = "Html",
             ["data"] = new JsonObject { ["Html"] = html },
             ["style"] = new JsonObject(),
-        };
-        return [block];
+        }];
     }
 
     /// <summary>Finds a block by id anywhere on the page, columns of a Row included.</summary>
@@ -963,16 +961,16 @@ public static class WebsitePages
     /// The place an add or a move points at: <c>into</c> a Row's column, <c>before</c>
     /// or <c>after</c> a block id, else the end of the page.
     /// </summary>
-    private static (Location? Place, string? Problem) Target(JsonArray blocks, JsonObject place)
+    private static (Location? Place, string? Problem) Target(JsonArray blocks, JsonObject operation)
     {
         // A JSON null counts as absent, so at most one of before, after and into may carry a
         // value.
-        if (new[] { "before", "after", "into" }.Count(key => place[key] is not null && place[key]!.GetValueKind() != JsonValueKind.Null) > 1)
+        if (new[] { "before", "after", "into" }.Count(key => operation[key] is not null && operation[key]!.GetValueKind() != JsonValueKind.Null) > 1)
         {
             return (null, "give only one of before, after or into");
         }
 
-        if (place["into"] is JsonObject into)
+        if (operation["into"] is JsonObject into)
         {
             var rowId = Text(into["row_id"]);
             var row = Locate(blocks, rowId);
@@ -1000,8 +998,8 @@ public static class WebsitePages
             return (new Location(list, list.Count), null);
         }
 
-        var beside = Text(place["before"] ?? place["after"]);
-        if (place["before"] is not null || place["after"] is not null)
+        var beside = Text(operation["before"] ?? operation["after"]);
+        if (operation["before"] is not null || operation["after"] is not null)
         {
             var neighbour = Locate(blocks, beside);
             if (neighbour is null)
@@ -1010,7 +1008,7 @@ public static class WebsitePages
             }
 
             // after inserts at the neighbour's index + 1, and before at its index.
-            return (new Location(neighbour.List, neighbour.Index + (place["after"] is null ? 0 : 1)), null);
+            return (new Location(neighbour.List, neighbour.Index + (operation["after"] is null ? 0 : 1)), null);
         }
 
         return (new Location(blocks, blocks.Count), null);
@@ -1021,8 +1019,7 @@ public static class WebsitePages
     {
         // This clone has the same reason as in TakenBesides: block still has its parent, so it
         // can't be added to a new array.
-        JsonNode copy = block.DeepClone();
-        return Walk(new JsonArray(copy)).Any(item => Text(item["id"]) == id);
+        return Walk(new JsonArray(block.DeepClone())).Any(item => Text(item["id"]) == id);
     }
 
     private static IEnumerable<string> IdsIn(JsonArray blocks)
@@ -1140,5 +1137,5 @@ public static class WebsitePages
             })
             .ToList();
 
-    private static string? Text2(string pattern, string value) => Regex.Match(value, pattern, RegexOptions.IgnoreCase) is { Success: true } match ? match.Groups[1].Value : null;
+    private static string? FirstCapture(string pattern, string value) => Regex.Match(value, pattern, RegexOptions.IgnoreCase) is { Success: true } match ? match.Groups[1].Value : null;
 }
