@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Dorravel.Workspace.Abstractions.Providers.Database;
 using Dorravel.Workspace.App.Mcp.Models;
 using ModelContextProtocol.Protocol;
 
@@ -80,7 +81,7 @@ public static class WebsiteTools
         /// The action name is prefixed here, so callers pass names without the Website Studio
         /// prefix. Missing data is sent as an empty object.
         /// </summary>
-        public Task<ActionResponse> Run(string action, object data = null) { return runner.Invoke(Context, WebsiteTools.Action(action), data ?? new { }, "Website Studio"); }
+        public Task<ActionResponse> Run(string action, object data = null) { return runner.Invoke(Context, Action(action), data ?? new { }, "Website Studio"); }
         /// <summary>
         /// An error is returned in place of the data whenever the response has one.
         /// </summary>
@@ -101,7 +102,7 @@ public static class WebsiteTools
             data["Collection"] = Pages;
             // When the caller is a user, the action must be one of the six keys in UserActions.
             // Any other name throws KeyNotFoundException.
-            return await Run(User ? WebsiteTools.UserActions[action] : action, data);
+            return await Run(User ? UserActions[action] : action, data);
         }
 
         /// <summary>An action over someone else's parts or the site's settings, which only administrators may change.</summary>
@@ -116,7 +117,7 @@ public static class WebsiteTools
                 return new ActionResponse(null, McpResults.Text("Only Website Studio admins change navbars, footers, menus, forms, templates and site settings. You can build your own pages.", true), "ACCESS_DENIED");
             }
             data["Collection"] = collection;
-            return await Run(User ? WebsiteTools.UserActions[action] : action, data);
+            return await Run(User ? UserActions[action] : action, data);
         }
 
         /// <summary>
@@ -190,7 +191,7 @@ public static class WebsiteTools
             action: "GET_DATA", McpSchema.Empty(),
             handler: Overview);
 
-        var describe = new McpTool
+        registry.Add(new McpTool
         {
             Name = "website_describe_blocks",
             Title = "Describe page blocks",
@@ -203,8 +204,7 @@ public static class WebsiteTools
             Action = Action("GET_DATA"),
             Annotations = new ToolAnnotations { ReadOnlyHint = true, DestructiveHint = false, IdempotentHint = true, OpenWorldHint = false },
             Handler = call => Task.FromResult(DescribeBlocks(call.Arguments))
-        };
-        registry.Add(describe);
+        });
 
         // Page-reading tools.
 
@@ -281,7 +281,7 @@ public static class WebsiteTools
                 var kind = session.String("kind");
                 // Kind must be one of Parts' keys, which the schema's enum keeps it to. Any other
                 // value throws KeyNotFoundException.
-                var listed = await session.ListAll(WebsiteTools.Parts[kind].Collection);
+                var listed = await session.ListAll(Parts[kind].Collection);
                 if (listed.Error != null) return listed.Error;
                 return McpResults.Data(listed.Rows.Select(row =>
                 {
@@ -301,7 +301,7 @@ public static class WebsiteTools
             action: "GET_RECORD_BY_ID", McpSchema.Object(new Dictionary<string, object>
             {
                 ["kind"] = Kind(),
-                ["part_id"] = WebsiteTools.PartRef()
+                ["part_id"] = PartRef()
             }, ["kind", "part_id"]),
             handler: GetPart);
 
@@ -315,7 +315,7 @@ public static class WebsiteTools
             "A library theme's settings schema and current values (admins).",
             action: "GET_RECORD_BY_ID", McpSchema.Object(new Dictionary<string, object>
             {
-                ["theme_id"] = WebsiteTools.ThemeRef()
+                ["theme_id"] = ThemeRef()
             }, ["theme_id"]),
             handler: GetTheme);
 
@@ -323,11 +323,7 @@ public static class WebsiteTools
             name: "website_get_branding", title: "Get branding and access",
             "The site's brand and visitor sign-in, sign-up, guest home and login page settings.",
             action: "GET_BRANDING", McpSchema.Empty(),
-            handler: async session =>
-            {
-                var p = await session.Run("GET_BRANDING");
-                return session.Result(p);
-            });
+            handler: async session => session.Result(await session.Run("GET_BRANDING")));
 
         Read(registry, runner,
             name: "website_get_tracking", title: "Get tags and consent",
@@ -354,7 +350,7 @@ public static class WebsiteTools
         // PageRoles.
         var home = session.User ? null : session.Run("GET_RECORDS_BY_CONDITIONS", new Dictionary<string, object>
         {
-            ["Collection"] = WebsiteTools.Settings,
+            ["Collection"] = Settings,
             ["Parameters"] = new JsonArray()
         });
 
@@ -370,7 +366,7 @@ public static class WebsiteTools
         var result = new Dictionary<string, object>
         {
             ["Access"] = session.User ? "USER (your own pages; parts, themes and settings are read-only)" : "ADMIN",
-            ["CanEdit"] = session.Context.InstalledActions.Contains(WebsiteTools.Action("INSERT_RECORD")) && McpRequestContext.HasActionScope(session.Context, WebsiteTools.Action("INSERT_RECORD")),
+            ["CanEdit"] = session.Context.InstalledActions.Contains(Action("INSERT_RECORD")) && McpRequestContext.HasActionScope(session.Context, Action("INSERT_RECORD")),
             ["Pages"] = pageList.Rows.Select(PageSummary).ToArray(),
             ["Navbars"] = NamedRows(await navbars),
             ["Footers"] = NamedRows(await footers),
@@ -465,7 +461,7 @@ public static class WebsiteTools
             var body = Node(live.Data);
             // The live render may return an object with Content or the HTML as a bare value. Both
             // are handled.
-            var html = body is JsonObject ? WebsitePages.Text(((JsonObject)body)["Content"]) : WebsitePages.Text(body);
+            var html = body is JsonObject bodyObject ? WebsitePages.Text(bodyObject["Content"]) : WebsitePages.Text(body);
             report["Rendered"] = live.Success ? Rendered(WebsitePages.AsObject(body)["StatusCode"], html, session.Bool("include_html")) : "The rendered page couldn't be read.";
         }
         else
@@ -570,7 +566,7 @@ public static class WebsiteTools
     private static Dictionary<string, object> Rendered(JsonNode status, string html, bool includeHtml)
     {
         // A render that reports no status is shown as 200.
-        var result = new Dictionary<string, object> { ["Status"] = status?.DeepClone() ?? (JsonNode)200 };
+        var result = new Dictionary<string, object> { ["Status"] = status?.DeepClone() ?? 200 };
         foreach (var entry in WebsitePages.HtmlOutline(html)) result[entry.Key] = entry.Value;
         // HTML is cut to 40,000 characters. For example, a 52,000-character page returns only its
         // first 40,000.
@@ -589,7 +585,7 @@ public static class WebsiteTools
             ["Slug"] = page["Slug"]?.DeepClone(),
             ["Published"] = !Truthy(page["IsDraft"]),
             ["ShowInSearch"] = Truthy(page["ShowInSearchEngine"]),
-            ["Layout"] = vars["layout"]?.DeepClone() ?? (JsonNode)"stack",
+            ["Layout"] = vars["layout"]?.DeepClone() ?? "stack",
             ["Blocks"] = WebsitePages.Walk(WebsitePages.ParseContent(page["Content"])).Count()
         };
         // A stored route wins over the slug. With no route and slug "about-us", the address is
@@ -634,10 +630,9 @@ public static class WebsiteTools
     {
         // Accepts JSON true, the strings "true" and "1", and the number 1. Anything else,
         // including null, is false.
-        bool truthy = value?.GetValueKind() == JsonValueKind.True
+        return value?.GetValueKind() == JsonValueKind.True
             || WebsitePages.Text(value) is "true" or "1"
             || value is JsonValue json && json.TryGetValue<int>(out var number) && number == 1;
-        return truthy;
     }
 
     /// <summary>Whether a catalogue entry is listed: not flagged hidden, or the Row block.</summary>
@@ -698,7 +693,7 @@ public static class WebsiteTools
     private static void Read(McpToolRegistry registry, UserActionRunner runner, string name, string title, string description, string action, JsonElement schema, Func<WebsiteSession, Task<CallToolResult>> handler)
     {
         // Read tools take no write bucket and have a limit of 0.
-        registry.Add(McpToolRegistry.Tool(name, title, description, WebsiteTools.Action(action), schema,
+        registry.Add(McpToolRegistry.Tool(name, title, description, Action(action), schema,
              call => handler(new WebsiteSession(call, runner)), readOnly: true, destructive: false, bucket: null, writeLimit: 0));
     }
 
@@ -810,7 +805,7 @@ public static class WebsiteTools
             action: "INSERT_RECORD", McpSchema.Object(new Dictionary<string, object>
             {
                 ["kind"] = Kind(),
-                ["part_id"] = WebsiteTools.PartRef(),
+                ["part_id"] = PartRef(),
                 ["name"] = McpSchema.String("Required when creating.", minLength: 1, maxLength: 200),
                 ["description"] = McpSchema.String("Description.", maxLength: 500),
                 ["blocks"] = Blocks(),
@@ -822,7 +817,7 @@ public static class WebsiteTools
             action: "DELETE_RECORD", McpSchema.Object(new Dictionary<string, object>
             {
                 ["kind"] = Kind(),
-                ["part_id"] = WebsiteTools.PartRef(),
+                ["part_id"] = PartRef(),
                 ["confirm"] = McpSchema.Boolean("True after the user agreed.")
             }, ["kind", "part_id"]),
             handler: async session =>
@@ -849,7 +844,7 @@ public static class WebsiteTools
                 ["title"] = McpSchema.String("Media title.", maxLength: 200)
             }, ["file_name"]),
             call => AddImage(new WebsiteSession(call, runner)), readOnly: false, destructive: false,
-            bucket: WebsiteTools.WriteBucket, writeLimit: 60));
+            bucket: WriteBucket, writeLimit: 60));
 
         // Themes.
 
@@ -857,7 +852,7 @@ public static class WebsiteTools
             "Makes a library theme live with its pages, navbar and footer (admins).",
             action: "PUBLISH_THEME", McpSchema.Object(new Dictionary<string, object>
                 {
-                    ["theme_id"] = WebsiteTools.ThemeRef()
+                    ["theme_id"] = ThemeRef()
                 }, ["theme_id"]),
             handler: async session =>
             {
@@ -872,7 +867,7 @@ public static class WebsiteTools
             "Takes the live theme offline (admins). Tell the user and pass confirm=true after they agree.",
             action: "UNPUBLISH_THEME", McpSchema.Object(new Dictionary<string, object>
             {
-                ["theme_id"] = WebsiteTools.ThemeRef(),
+                ["theme_id"] = ThemeRef(),
                 ["confirm"] = McpSchema.Boolean("True after the user agreed.")
             }, ["theme_id"]),
             handler: async session =>
@@ -892,7 +887,7 @@ public static class WebsiteTools
             "Renames a library theme (admins).",
             action: "RENAME_THEME", McpSchema.Object(new Dictionary<string, object>
             {
-                ["theme_id"] = WebsiteTools.ThemeRef(),
+                ["theme_id"] = ThemeRef(),
                 ["name"] = McpSchema.String("New name.", minLength: 1, maxLength: 120)
             }, ["theme_id", "name"]),
             handler: async session =>
@@ -908,7 +903,7 @@ public static class WebsiteTools
             "Copies a library theme with its pages, navbar and footer (admins).",
             action: "DUPLICATE_THEME", McpSchema.Object(new Dictionary<string, object>
             {
-                ["theme_id"] = WebsiteTools.ThemeRef(),
+                ["theme_id"] = ThemeRef(),
                 ["name"] = McpSchema.String("Optional new name.", minLength: 1, maxLength: 120)
             }, ["theme_id"]),
             handler: async session =>
@@ -918,15 +913,14 @@ public static class WebsiteTools
                 var id = session.String("theme_id");
                 var name = session.String("name", required: false, maxLength: 120);
                 // An empty name is sent as null rather than an empty string.
-                var copied = await session.Run("DUPLICATE_THEME", new Dictionary<string, object> { ["ThemeId"] = id, ["Name"] = name.Length > 0 ? name : null });
-                return session.Result(copied);
+                return session.Result(await session.Run("DUPLICATE_THEME", new Dictionary<string, object> { ["ThemeId"] = id, ["Name"] = name.Length > 0 ? name : null }));
             }));
 
         registry.Add(Write(runner, "website_delete_theme", "Delete a theme",
             "Deletes a non-live library theme and its pages (admins). Name it and pass confirm=true after the user agrees.",
             action: "DELETE_THEME", McpSchema.Object(new Dictionary<string, object>
             {
-                ["theme_id"] = WebsiteTools.ThemeRef(),
+                ["theme_id"] = ThemeRef(),
                 ["confirm"] = McpSchema.Boolean("True after the user agreed.")
             }, ["theme_id"]),
             handler: async session =>
@@ -943,7 +937,7 @@ public static class WebsiteTools
             "Merges theme settings values; omitted values stay unchanged (admins).",
             action: "SAVE_THEME_VALUES", McpSchema.Object(new Dictionary<string, object>
             {
-                ["theme_id"] = WebsiteTools.ThemeRef(),
+                ["theme_id"] = ThemeRef(),
                 ["values"] = McpSchema.RawObject("Theme settings values to merge.")
             }, ["theme_id", "values"]),
             handler: SaveThemeValues));
@@ -1018,7 +1012,7 @@ public static class WebsiteTools
         var saved = await session.PageAction("INSERT_RECORD", new Dictionary<string, object> { ["Data"] = data });
         if (saved.Error != null) return saved.Error;
 
-        var created = WebsiteTools.IdOf(saved.Data);
+        var created = IdOf(saved.Data);
         return McpResults.Data(new
         {
             Id = created,
@@ -1082,7 +1076,7 @@ public static class WebsiteTools
         var existing = await session.Run("GET_RECORDS_BY_CONDITIONS", new Dictionary<string, object>
         {
             ["Collection"] = Settings,
-            ["Parameters"] = new JsonArray(new JsonObject { ["Name"] = "Name", ["Value"] = role, ["Condition"] = 0, ["CaseSensitive"] = false })
+            ["Parameters"] = new JsonArray(new JsonObject { ["Name"] = "Name", ["Value"] = role, ["Condition"] = (int)AttributeCondition.EQUAL, ["CaseSensitive"] = false })
         });
         if (!existing.Success) return existing.Error;
 
@@ -1127,7 +1121,7 @@ public static class WebsiteTools
             : await session.Shared("INSERT_RECORD", Parts[kind].Collection, new Dictionary<string, object> { ["Data"] = data });
         // For an update the given id is returned. For an insert it is read from the backend's
         // response and may be null if none came back.
-        return saved.Error ?? McpResults.Data(new { Kind = kind, Id = id.Length > 0 ? id : WebsiteTools.IdOf(saved.Data), Saved = data.Keys.ToArray() });
+        return saved.Error ?? McpResults.Data(new { Kind = kind, Id = id.Length > 0 ? id : IdOf(saved.Data), Saved = data.Keys.ToArray() });
     }
 
     /// <summary>Uploads a picture through Media, so it gets a public address for page blocks.</summary>
@@ -1136,7 +1130,7 @@ public static class WebsiteTools
         // Uploading needs Media's upload action and Website Studio's insert action, each both
         // installed and in scope.
         if (!session.Context.InstalledActions.Contains("HWS_PROVIDER_MEDIA_UPLOAD_MEDIA") || !McpRequestContext.HasActionScope(session.Context, "HWS_PROVIDER_MEDIA_UPLOAD_MEDIA")
-            || !session.Context.InstalledActions.Contains(WebsiteTools.Action("INSERT_RECORD")) || !McpRequestContext.HasActionScope(session.Context, WebsiteTools.Action("INSERT_RECORD")))
+            || !session.Context.InstalledActions.Contains(Action("INSERT_RECORD")) || !McpRequestContext.HasActionScope(session.Context, Action("INSERT_RECORD")))
         {
             return McpResults.Text("Uploading needs both Website Studio edit and Media library access. Use a picture's https address in the block instead.", true);
         }
@@ -1156,9 +1150,9 @@ public static class WebsiteTools
         var urlResult = await session.Runner.Invoke(session.Context, "HWS_PROVIDER_MEDIA_GET_MEDIA_URL_BY_ID", new { Id = mediaId }, "Media");
         // The link is read from Url, then URL, or taken as a plain string when the response isn't
         // an object.
-        var url = WebsiteTools.Node(urlResult.Data) is JsonObject link
+        var url = Node(urlResult.Data) is JsonObject link
             ? WebsitePages.Text(link["Url"]) is { Length: > 0 } primary ? primary : WebsitePages.Text(link["URL"])
-            : WebsitePages.Text(WebsiteTools.Node(urlResult.Data));
+            : WebsitePages.Text(Node(urlResult.Data));
 
         return McpResults.Data(new
         {
@@ -1206,8 +1200,7 @@ public static class WebsiteTools
             if (entry.Value == null || entry.Value.GetValueKind() == JsonValueKind.Null) saved.Remove(entry.Key);
             else saved[entry.Key] = entry.Value.DeepClone();
         }
-        var done = await session.Run("SAVE_BRANDING", new { Values = saved });
-        return session.Result(done);
+        return session.Result(await session.Run("SAVE_BRANDING", new { Values = saved }));
     }
 
     private static async Task<CallToolResult> SaveTracking(WebsiteSession session)
@@ -1232,8 +1225,7 @@ public static class WebsiteTools
         // ChildDirected changes only when the argument is present. Leaving it out keeps the stored
         // flag.
         if (session.Arguments.TryGetProperty("child_directed", out var child)) saved["ChildDirected"] = child.GetBoolean();
-        var done = await session.Run("SAVE_TRACKING", new { Values = saved, PublishNewPolicy = session.Bool("publish_new_policy") });
-        return session.Result(done);
+        return session.Result(await session.Run("SAVE_TRACKING", new { Values = saved, PublishNewPolicy = session.Bool("publish_new_policy") }));
     }
 
     private static Dictionary<string, object> PageSettings()
@@ -1264,7 +1256,7 @@ public static class WebsiteTools
             if (!arguments.TryGetProperty(argument, out var v)) return;
             // A JSON null always clears the setting. For fullWidth and testOnly, false also clears
             // it, so an off toggle is stored as null rather than false.
-            if (v.ValueKind == JsonValueKind.Null || (v.ValueKind == JsonValueKind.False && falseAsNull)) Clear(key, null);
+            if (v.ValueKind == JsonValueKind.Null || (v.ValueKind == JsonValueKind.False && falseAsNull)) Store(key, null);
             else
             {
                 if (trim && v.ValueKind == JsonValueKind.String)
@@ -1272,13 +1264,13 @@ public static class WebsiteTools
                     // A title or share image that is blank after trimming clears the setting. For
                     // example, "  " stores null, and " Home " stores "Home".
                     var text = v.GetString()?.Trim() ?? string.Empty;
-                    Clear(key, text.Length > 0 ? text : null);
+                    Store(key, text.Length > 0 ? text : null);
                 }
-                else Clear(key, Node(v));
+                else Store(key, Node(v));
             }
         }
 
-        void Clear(string key, JsonNode value)
+        void Store(string key, JsonNode value)
         {
             // Both branches assign. A cleared setting stays in Variables with a JSON null value;
             // the key is never removed.
@@ -1363,6 +1355,6 @@ public static class WebsiteTools
     private static McpTool Write(UserActionRunner runner, string name, string title, string description, string action, JsonElement schema, Func<WebsiteSession, Task<CallToolResult>> handler, bool destructive = false)
     {
         return McpToolRegistry.Tool(name, title, description, Action(action), schema,
-             call => handler(new WebsiteSession(call, runner)), readOnly: false, destructive: destructive, bucket: WebsiteTools.WriteBucket, writeLimit: 60);
+             call => handler(new WebsiteSession(call, runner)), readOnly: false, destructive: destructive, bucket: WriteBucket, writeLimit: 60);
     }
 }
