@@ -311,21 +311,21 @@ public static class MediaTools
 
         // Holds the whole parsed reply, not just the id; it stays null when the reply isn't JSON,
         // and the caller then falls back to the bare id.
-        object? id = null;
+        object? reply = null;
         var text = uploaded.Content.FirstOrDefault() as TextContentBlock;
         if (text != null)
         {
             try
             {
-                id = JsonSerializer.Deserialize<object>(text.Text);
+                reply = JsonSerializer.Deserialize<object>(text.Text);
             }
             catch
             {
-                id = null;
+                reply = null;
             }
         }
 
-        return (mediaId, id, null);
+        return (mediaId, reply, null);
     }
 
     /// <summary>The id of the media an upload created (may be a bare id or an object with one).</summary>

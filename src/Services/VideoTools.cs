@@ -218,10 +218,9 @@ public static class VideoTools
                     McpArgs.Data(call.Arguments), "Video Studio");
             }));
 
-        var assetSchema = AssetSchema(brand: false);
         registry.Add(Write(runner, "video_add_asset", "Add an image or audio file",
             "Adds PNG/JPEG/WEBP or WAV/MP3 to the project. Give media_id, or a public https URL/base64 file which is privately uploaded to Media first.", "ADD_ASSET",
-            assetSchema, call => AddFromLibrary(call, runner, false)));
+            AssetSchema(brand: false), call => AddFromLibrary(call, runner, false)));
         registry.Add(Write(runner, "video_set_project_brand_kit", "Apply a brand kit to a project",
             "Switches a project to another brand kit. Existing generated voice lines are kept. Returns the next Version.", "SAVE_PROJECT",
             McpSchema.Object(new { project_id = Project(), brand_kit_id = Ref("From video_list_brand_kits."), version = Version() }, ["project_id", "brand_kit_id", "version"]),
@@ -281,10 +280,9 @@ public static class VideoTools
                 return await runner.Run(call.Context, Action("SAVE_PROJECT"), data, "Video Studio");
             }));
 
-        var kitSchema = KitSchema(false);
         registry.Add(Write(runner, "video_create_brand_kit", "Create a brand kit",
             "Creates a brand kit (manage-projects permission required). Then upload its logo and set it with video_update_brand_kit.", "SAVE_BRAND_KIT",
-            kitSchema, async call => await runner.Run(call.Context, Action("SAVE_BRAND_KIT"), KitData(call.Arguments), "Video Studio")));
+            KitSchema(false), async call => await runner.Run(call.Context, Action("SAVE_BRAND_KIT"), KitData(call.Arguments), "Video Studio")));
         registry.Add(Write(runner, "video_update_brand_kit", "Update a brand kit",
             "Changes a brand kit; colors replaces the whole colour set. Projects pick changes up on their next render.", "SAVE_BRAND_KIT",
             KitSchema(true), async call => await runner.Run(call.Context, Action("SAVE_BRAND_KIT"), KitData(call.Arguments), "Video Studio")));
