@@ -77,7 +77,7 @@ public static class DynamicTools
             dataDescription += "\n\nInput:\n" + Limit(docs!.InputInterface!.Trim(), 5000);
         if (docs?.Example is not null)
         {
-            var example = McpResults.SafeDetail(System.Text.Json.JsonSerializer.Serialize(docs.Example, McpSchema.Options));
+            var example = McpResults.SafeDetail(JsonSerializer.Serialize(docs.Example, McpSchema.Options));
             if (example.Length > 0 && example != "{}")
                 dataDescription += "\n\nExample:\n" + example;
         }

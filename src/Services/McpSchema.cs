@@ -32,7 +32,7 @@ public static class McpSchema
     /// "TimeoutMs" is listed as "timeoutMs" and matches its property. Dictionary keys are written as
     /// they are, and so are the names required of them.
     /// </summary>
-    private static string[] PropertyNames(System.Collections.Generic.IEnumerable<string> names, object? properties)
+    private static string[] PropertyNames(IEnumerable<string> names, object? properties)
         => names.Select(name => properties is System.Collections.IDictionary ? name : Options.PropertyNamingPolicy?.ConvertName(name) ?? name).ToArray();
 
     /// <summary>
@@ -70,7 +70,7 @@ public static class McpSchema
     {
         // Round-tripped through JSON so any schema object becomes an editable dictionary. The
         // schema must have a "type" key, or the indexer throws.
-        var dictionary = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, object?>>(Element(schema).GetRawText()) ?? new();
+        var dictionary = JsonSerializer.Deserialize<Dictionary<string, object?>>(Element(schema).GetRawText()) ?? new();
         // For example, { type: "integer" } becomes { type: ["integer", "null"] }.
         dictionary["type"] = new[] { dictionary["type"]?.ToString() ?? "string", "null" };
         return dictionary;
