@@ -61,10 +61,11 @@ public static class McpResults
             foreach (var property in element.EnumerateObject())
             {
                 var nested = property.Value.ValueKind is JsonValueKind.Object or JsonValueKind.Array;
+                var secretName = Sensitive.IsMatch(property.Name);
                 // Names match by substring, so scalars such as "tokenCount" or "userPassword" are
                 // dropped too. Objects and arrays under such names are kept and redacted
                 // recursively, without the scalars of those arrays.
-                if (!Sensitive.IsMatch(property.Name) || nested) result[property.Name] = RedactElement(property.Value, Sensitive.IsMatch(property.Name));
+                if (!secretName || nested) result[property.Name] = RedactElement(property.Value, secretName);
                 // else: value omitted entirely.
             }
             return result;
